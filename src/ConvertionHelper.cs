@@ -52,7 +52,7 @@ namespace CodeCopyAddin
                     break;
                 default:        // other languages
                     ShowMessage("Target language is not supported.");
-                    break;
+                    return;
             }
 
             if (!GetClipboardText(ref sourceCode))
