@@ -303,6 +303,10 @@ namespace CodeCopyAddin
                 }
             }
 
+            if (beginIndex < 0 || endIndex < 0)
+            {
+                return false;
+            }
             sourceCode = string.Join(Environment.NewLine, lines, beginIndex + 1, endIndex - beginIndex - 1);
             return true;
         }

@@ -53,7 +53,7 @@ namespace ICSharpCode.NRefactory
             {
                 Errors.Add(diagnostic.Location, diagnostic.GetMessage());
             }
-            foreach (var trivia in Root.DescendantTrivia().Where(trivia => !SkipAllComments))
+            foreach (var trivia in Root.DescendantTrivia())
             {
                 string text = trivia.ToString().TrimEnd();
                 if ((text.StartsWith("//") || text.StartsWith("'")) && !text.Contains("\n"))
