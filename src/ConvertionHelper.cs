@@ -105,14 +105,14 @@ namespace CodeCopyAddin
 
             SupportedLanguage sourceCodeLanguage = DetectSourceCodeLanguage(currentDocumentLanguage);
 
-            string generatedCode = sourceCode.ToString();
+            string generatedCode = sourceCode;
             if (GenerateCode(ref generatedCode, sourceCodeLanguage))
             {
                 sourceCode = generatedCode;
                 return true;
             }
 
-            generatedCode = sourceCode.ToString();
+            generatedCode = sourceCode;
             if (AddIntoMethod(ref generatedCode, currentDocumentLanguage)
                 && GenerateCode(ref generatedCode, sourceCodeLanguage))
             {
@@ -120,7 +120,7 @@ namespace CodeCopyAddin
                 return true;
             }
 
-            generatedCode = sourceCode.ToString();
+            generatedCode = sourceCode;
             if (AddIntoClass(ref generatedCode, currentDocumentLanguage)
                 && GenerateCode(ref generatedCode, sourceCodeLanguage))
             {
@@ -128,7 +128,7 @@ namespace CodeCopyAddin
                 return true;
             }
 
-            generatedCode = sourceCode.ToString();
+            generatedCode = sourceCode;
             if (AddIntoMethodAndClass(ref generatedCode, currentDocumentLanguage)
                 && GenerateCode(ref generatedCode, sourceCodeLanguage))
             {
@@ -313,9 +313,8 @@ namespace CodeCopyAddin
 
         private static SupportedLanguage DetectSourceCodeLanguage(SupportedLanguage currentDocumentLanguage)
         {
-            SupportedLanguage soucreCodeLanguage = (currentDocumentLanguage == SupportedLanguage.VBNet) ?
+            return (currentDocumentLanguage == SupportedLanguage.VBNet) ?
                 SupportedLanguage.CSharp : SupportedLanguage.VBNet;
-            return soucreCodeLanguage;
         }
 
         private static bool GeneratedCodeIsValid(string generatedCode)
