@@ -140,14 +140,14 @@ namespace CodeCopyAddin
             return false;
         }
 
-        private static bool GenerateCode(ref string sourceCode, SupportedLanguage documentLanguage)
+        private static bool GenerateCode(ref string sourceCode, SupportedLanguage sourceCodeLanguage)
         {
             if (sourceCode == null)
             {
                 throw new ArgumentException("sourceCode");
             }
 
-            using (var parser = ParserFactory.CreateParser(documentLanguage, new System.IO.StringReader(sourceCode)))
+            using (var parser = ParserFactory.CreateParser(sourceCodeLanguage, new System.IO.StringReader(sourceCode)))
             {
                 parser.Lexer.SkipAllComments = false;
                 parser.Parse();
@@ -155,7 +155,7 @@ namespace CodeCopyAddin
                 {
                     var specialsCollection = parser.Lexer.SpecialTracker.CurrentSpecials;
                     IOutputAstVisitor outputVisitor;
-                    if (documentLanguage == SupportedLanguage.CSharp)
+                    if (sourceCodeLanguage == SupportedLanguage.CSharp)
                     {
                         outputVisitor = new VBNetOutputVisitor();
                     }
@@ -212,9 +212,9 @@ namespace CodeCopyAddin
             return true;
         }
 
-        private static bool AddIntoClass(ref string sourceCode, SupportedLanguage fromLanguage)
+        private static bool AddIntoClass(ref string sourceCode, SupportedLanguage currentDocumentLanguage)
         {
-            switch (fromLanguage)
+            switch (currentDocumentLanguage)
             {
                 case SupportedLanguage.CSharp:
                     sourceCode = string.Format(VBNET_CLASS_FORMAT, Environment.NewLine, sourceCode);
@@ -246,20 +246,20 @@ namespace CodeCopyAddin
             return true;
         }
 
-        private static bool AddIntoMethodAndClass(ref string sourceCode, SupportedLanguage fromLanguage)
+        private static bool AddIntoMethodAndClass(ref string sourceCode, SupportedLanguage currentDocumentLanguage)
         {
-            return AddIntoMethod(ref sourceCode, fromLanguage) &&
-                AddIntoClass(ref sourceCode, fromLanguage);
+            return AddIntoMethod(ref sourceCode, currentDocumentLanguage) &&
+                AddIntoClass(ref sourceCode, currentDocumentLanguage);
         }
 
-        private static bool InitializeCode(ref string sourceCode, SupportedLanguage fromLanguage)
+        private static bool InitializeCode(ref string sourceCode, SupportedLanguage currentDocumentLanguage)
         {
             if (sourceCode == null)
             {
                 throw new ArgumentException("sourceCode");
             }
 
-            switch (fromLanguage)
+            switch (currentDocumentLanguage)
             {
                 case SupportedLanguage.CSharp:
                     sourceCode = string.Format("'{0}{3}{1}{3}'{2}",
